@@ -1,3 +1,4 @@
+using LANDETRO.FaxMaker.Common;
 using LANDETRO.FaxMaker.Settings;
 using LANDETRO.FaxMaker.UserManagement;
 using LANDETRO.FaxMaker.WCF.Update.Service;
@@ -9,6 +10,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using Npgsql;
 using Updater;
 using Xunit;
 
@@ -137,6 +139,35 @@ public class UpdateSettingsServiceTests : IClassFixture<Hosts>
         Save();
         Assert.False(new UpdateSettingsService().InstallAvailableUpdates());
         Assert.Contains("Subject: LANDETRO FaxMaker: Updates have failed to install", Mail());
+    }
+
+    [Fact]
+    public void InstallReportsItsResultWithoutRecipientsOrSettingsStore()
+    {
+        Publish(withFile: false);
+        Assert.True(client.SaveUpdateSettings(new UpdatesConfiguration { NotificationRecipients = new List<string>() }));
+        Assert.False(new UpdateSettingsService().InstallAvailableUpdates());
+
+        Sql("ALTER TABLE update_settings RENAME TO update_settings_away");
+        try
+        {
+            Assert.False(new UpdateSettingsService().InstallAvailableUpdates());
+            Publish();
+            Assert.True(new UpdateSettingsService().InstallAvailableUpdates());
+        }
+        finally
+        {
+            Sql("ALTER TABLE update_settings_away RENAME TO update_settings");
+        }
+    }
+
+    private static void Sql(string sql)
+    {
+        using (var connection = new NpgsqlConnection(FaxMakerConfiguration.GetConfigurationRulesConnection().ConnectionString))
+        {
+            connection.Open();
+            new NpgsqlCommand(sql, connection).ExecuteNonQuery();
+        }
     }
 
     [Fact]

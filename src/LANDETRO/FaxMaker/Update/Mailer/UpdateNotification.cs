@@ -29,6 +29,12 @@ namespace LANDETRO.FaxMaker.Update.Mailer
 
         private void Send(string subject, IEnumerable<UpdateDefinition> updates)
         {
+            // No recipients (none configured, or the settings could not be read): nothing to send.
+            if (EmailRecipients == null || EmailRecipients.Count == 0)
+            {
+                return;
+            }
+
             using (var message = new MailMessage())
             using (var client = new SmtpClient())
             {

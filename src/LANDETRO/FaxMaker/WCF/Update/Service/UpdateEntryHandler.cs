@@ -190,8 +190,8 @@ namespace LANDETRO.FaxMaker.WCF.Update.Service
             catch (Exception ex)
             {
                 Logger.FileLogger.Error(ex);
-                // Callers such as CheckForUpdates and GetUpdateMailer dereference this result, so
-                // null ends up in their own catch blocks.
+                // CheckForUpdates dereferences this result, so null ends up in its catch block;
+                // InstallAvailableUpdates and GetUpdateMailer then send no notification.
                 return null;
             }
         }
@@ -357,7 +357,7 @@ namespace LANDETRO.FaxMaker.WCF.Update.Service
                 Logger.LogUpdateEvent(string.Format("Auto Update: {0} new update(s) have been installed", updateEntries.Count), updateEntries);
                 updatesInstalled = true;
 
-                if (updateSettings.UpdatesInstalledNotifications)
+                if (updateSettings != null && updateSettings.UpdatesInstalledNotifications)
                 {
                     GetUpdateMailer().SendUpdatesInstalledEmail(updateEntries);
                 }
@@ -414,7 +414,7 @@ namespace LANDETRO.FaxMaker.WCF.Update.Service
         /// </summary>
         private LANDETRO.FaxMaker.Update.Mailer.UpdateNotification GetUpdateMailer()
         {
-            var updateSettings = GetUpdateSettings();
+            var updateSettings = GetUpdateSettings() ?? new UpdatesConfiguration();
             var mailer = new LANDETRO.FaxMaker.Update.Mailer.UpdateNotification();
 
             var recipients = new List<string>();
