@@ -21,7 +21,7 @@ namespace LANDETRO.FaxMaker.WCF.Update.Service
         /// </summary>
         public static EventLogger Instance { get; set; }
         /// <summary>
-        /// FaxMak File Logger interface
+        /// FaxMaker File Logger interface
         /// </summary>
         public static IFaxMakerLogger FileLogger { get; set; }
 

@@ -163,7 +163,7 @@ namespace LANDETRO.FaxMaker.WCF.Update.Service
         /// <summary>
         /// Retrieve the update settings from persistent storage
         /// </summary>
-        /// <returns>Success flag.</returns>
+        /// <returns>The stored settings, or null when they cannot be read.</returns>
         public UpdatesConfiguration GetUpdateSettings(bool includeUpdateEntries = false)
         {
             try
